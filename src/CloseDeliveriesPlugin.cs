@@ -21,14 +21,15 @@ namespace Get.Front.AutomaticallyCloseDeliveries
     public class CloseDeliveriesPlugin : IFrontPlugin
     {
         private static readonly CompositeDisposable _subscribers = new CompositeDisposable();
+        private int _isChecking;
 
         public CloseDeliveriesPlugin()
         {
             try
             {
                 // Due time zero runs the first check at once. The period comes from settings in
-                // seconds. A timer callback may start before the previous one ends, because each
-                // send or close can sleep up to about 30 seconds.
+                // seconds. Each send or close can sleep up to about 30 seconds, so a timer callback
+                // that starts before the previous one ends is skipped.
                 _subscribers.Add(new Timer(CheckDeliveries, null,
                     TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(Settings.Default.TimeToCheckDeliveries))
                 );
@@ -72,6 +73,11 @@ namespace Get.Front.AutomaticallyCloseDeliveries
         /// </summary>
         private void CheckDeliveries(object state)
         {
+            if (Interlocked.Exchange(ref _isChecking, 1) == 1)
+            {
+                return;
+            }
+
             try
             {
                 var deliverySettings = PluginContext.Operations.GetHostDeliverySettings();
@@ -128,6 +134,10 @@ namespace Get.Front.AutomaticallyCloseDeliveries
                     "Непредвиденная ошибка при попытке закрыть заказ CloseDeliveriesPlugin. Пожалуйста обратитесь в службу технической поддержки!",
                     "CloseDeliveriesPlugin");
                 PluginContext.Log.Error($"Got {ex.GetType().Name} in CheckDeliveries", ex);
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _isChecking, 0);
             }
         }
 

@@ -177,13 +177,16 @@ public class PluginTests
     }
 
     [Fact]
-    public void OrderOpenOnTerminal_WarnsAndIsSentOnceReleased()
+    public void OrderOpenOnTerminal_WarnsAndIsSentOnlyOnceReleased()
     {
         var order = Seed(OrderServiceTypes.DeliveryByCourier, DeliveryStatus.New, open: true);
         WaitFor(() => Said($"невозможно отправить доставку {order.Number}"));
+        Thread.Sleep(TimeSpan.FromSeconds(3)); // ticks of 1 s go on while the send retries
         Assert.Same(order, Now(order));
         Terminal.SetOpen(order.Id, false);
         WaitFor(() => Said($"Заказ {order.Number} был успешно отправлен"));
+        Thread.Sleep(TimeSpan.FromSeconds(6)); // past any other retry's 5 s sleep
         Assert.Equal(DeliveryStatus.OnWay, Now(order).DeliveryStatus);
+        Assert.Single(Terminal.Messages, m => m.Contains($"Заказ {order.Number} был успешно отправлен"));
     }
 }
