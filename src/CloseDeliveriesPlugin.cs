@@ -88,8 +88,8 @@ namespace Get.Front.AutomaticallyCloseDeliveries
                 // order with no live items passes, since All is true on an empty set. Orders
                 // holding any payment type listed in ProhibitedPayments are skipped.
                 var allActualDeliveries = PluginContext.Operations.GetDeliveryOrders(false).Where(d =>
-                        d.OrderType.OrderServiceType.Equals(OrderServiceTypes.DeliveryByCourier)).Where(d => (int) d.DeliveryStatus <
-                            (int) DeliveryStatus.OnWay)
+                        d.OrderType.OrderServiceType.Equals(OrderServiceTypes.DeliveryByCourier)).Where(d => d.DeliveryStatus <
+                            DeliveryStatus.OnWay)
                     .Where(d => d.Items.Cast<IOrderCookingItem>().Where(i => !i.Deleted).All(
                         i => i.Status == OrderItemStatus.Cooked))
                     .Where(d => !d.Payments.Any(p => Settings.Default.ProhibitedPayments.Contains(p.Type.Id.ToString()))).ToList();
@@ -121,7 +121,7 @@ namespace Get.Front.AutomaticallyCloseDeliveries
                 // below Closed once cooked and fully paid.
                 PluginContext.Operations.GetDeliveryOrders(false)
                     .Where(d => d.OrderType.OrderServiceType.Equals(OrderServiceTypes.DeliveryByClient))
-                    .Where(d => (int) d.DeliveryStatus < (int) DeliveryStatus.Closed)
+                    .Where(d => d.DeliveryStatus < DeliveryStatus.Closed)
                     .Where(d => d.Items.Cast<IOrderCookingItem>().Where(i => !i.Deleted).All(i => i.Status == OrderItemStatus.Cooked))
                     .Where(d => !d.Payments.Any(p => Settings.Default.ProhibitedPayments.Contains(p.Type.Id.ToString())))
                     .ToList().Where(d => ValidateDeliveryOrderPayments(d))
