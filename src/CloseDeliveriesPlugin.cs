@@ -185,9 +185,9 @@ namespace Get.Front.AutomaticallyCloseDeliveries
                     // again on the next tick.
                     if (deliveryOrder.Courier == null)
                     {
-                        var firstUser =
+                        var defaultCourier =
                             PluginContext.Operations.TryGetUserById(Settings.Default.DefaultCourierId);
-                        if (firstUser is null)
+                        if (defaultCourier is null)
                         {
                             PluginContext.Log.Info($"Can't find courier by entered id: {Settings.Default.DefaultCourierId} from config, check the settings property DefaultCourierId!");
                             PluginContext.Operations.AddErrorMessage($"Не удается найти курьера по указаному id: {Settings.Default.DefaultCourierId} из конфиг файла, проверьте правильность ввода и повторите попытку!",
@@ -199,7 +199,7 @@ namespace Get.Front.AutomaticallyCloseDeliveries
                         // and the API is given the latest version.
                         deliveryOrder = PluginContext.Operations.GetDeliveryOrderById(deliveryOrder.Id);
 
-                        PluginContext.Operations.ChangeDeliveryCourier(true, deliveryOrder, firstUser,
+                        PluginContext.Operations.ChangeDeliveryCourier(true, deliveryOrder, defaultCourier,
                             PluginContext.Operations.GetDefaultCredentials());
                     }
 
@@ -311,11 +311,11 @@ namespace Get.Front.AutomaticallyCloseDeliveries
         /// </summary>
         private void FillCouriersInLog()
         {
-            var allUsers = PluginContext.Operations.GetUsers(false).Where(u =>
+            var allCouriers = PluginContext.Operations.GetUsers(false).Where(u =>
                 u.AssignedToCurrentDepartment && u.Type == UserType.Courier).ToList();
 
             PluginContext.Log.Info("========== Active users ==========");
-            allUsers.ForEach(delegate(IUser employee)
+            allCouriers.ForEach(delegate(IUser employee)
             {
                 PluginContext.Log.Info($"Id: {employee.Id} Name: {employee.Name}");
             });
